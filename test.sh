@@ -6,7 +6,9 @@ cd "$(dirname "$0")"
 free_port() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1]); s.close()'; }
 wait_for() { for _ in $(seq 1 100); do curl -s -o /dev/null "$1" && return 0; sleep 0.2; done; echo "not reachable: $1" >&2; return 1; }
 
-dotnet build tests/S3SyncCommon.Tests/S3SyncCommon.Tests.csproj -nologo -v q
+for project in tests/S3SyncCommon.Tests stubs/StandInServices stubs/AWSSDK.CognitoIdentity; do
+  dotnet build "$project" -nologo -v q
+done
 
 pids=()
 cleanup() { for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done; }
@@ -17,6 +19,12 @@ moto_server -H 127.0.0.1 -p "$moto_port" >/tmp/s3sync-moto.log 2>&1 &
 pids+=($!)
 export S3SYNC_S3_URL="http://127.0.0.1:$moto_port"
 wait_for "$S3SYNC_S3_URL"
+
+standin_port=$(free_port)
+dotnet stubs/StandInServices/bin/Debug/net10.0/StandInServices.dll "$standin_port" >/tmp/s3sync-standin.log 2>&1 &
+pids+=($!)
+export S3SYNC_STANDIN_URL="http://127.0.0.1:$standin_port"
+wait_for "$S3SYNC_STANDIN_URL/"
 
 rm -rf TestResults
 status=0
