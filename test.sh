@@ -6,9 +6,7 @@ cd "$(dirname "$0")"
 free_port() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1]); s.close()'; }
 wait_for() { for _ in $(seq 1 100); do curl -s -o /dev/null "$1" && return 0; sleep 0.2; done; echo "not reachable: $1" >&2; return 1; }
 
-for project in tests/S3SyncCommon.Tests stubs/StandInServices stubs/AWSSDK.CognitoIdentity; do
-  dotnet build "$project" -nologo -v q
-done
+dotnet build S3Sync.sln -nologo -v q
 
 pids=()
 cleanup() { for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done; }

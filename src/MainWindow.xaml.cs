@@ -521,7 +521,7 @@ namespace S3SyncUI
                     ignoreTimestamp: _response.IgnoreTimestamp,
                     ignoreSize: _response.IgnoreSize,
                     manualSyncEnabled: _response.ManualSyncEnabled,
-                    useImageOnly: _response.ImageOnly,
+                    imageOnlyFromResponse: _response.ImageOnly,
                     networkSynchronizer
                 ) { Owner = this };
                 

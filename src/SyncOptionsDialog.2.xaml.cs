@@ -22,7 +22,7 @@ public partial class SyncOptionsDialog : Window
 
         var result = new SafeSyncResult
         {
-            Direction = SyncDirection.LocalToS3,
+            Direction = S3SyncCommon.SyncDirection.LocalToS3,
             StartTime = DateTime.UtcNow,
             IsAdditiveOnly = true // Always ensure additive-only behavior
         };
@@ -40,7 +40,7 @@ public partial class SyncOptionsDialog : Window
             if (File.Exists(options.SelectedLocalPath))
             {
                 // Selected local item is a file - get corresponding S3 file
-                s3Files = await GetS3FilesForSelectedLocalFilesAsync(localFiles, cancellationToken);
+                s3Files = await GetS3FilesForLocalFiles(localFiles, cancellationToken);
                 _logger.LogInformation($"Found {s3Files.Count} corresponding S3 files for selected local files");
             }
             else
@@ -99,8 +99,8 @@ public partial class SyncOptionsDialog : Window
                     ProgressTextBlock.Text = $"{i + 1} / {filesToUpload.Count} files uploaded";
                 });
 
-                // A per-file catch keeps one bad file from ending the batch. Its error is logged
-                // but not added to result.Errors, so it does not affect Success.
+                // A per-file catch keeps one bad file from ending the batch. Its error goes into
+                // result.Errors, so the run does not report success.
                 try
                 {
                     await _s3Service.PutObjectAsync(file.LocalPath, file.S3Key);
@@ -110,6 +110,7 @@ public partial class SyncOptionsDialog : Window
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "❌ Failed to upload: " + file.S3Key);
+                    result.Errors.Add($"Failed to upload {file.S3Key}: {ex.Message}");
                     // Continue with other files
                 }
             }
@@ -133,7 +134,7 @@ public partial class SyncOptionsDialog : Window
             result.EndTime = DateTime.UtcNow;
         }
 
-        // Success depends only on result.Errors, which this method never adds to, so it is true
+        // Success depends only on result.Errors, which only failed uploads add to, so it is true
         // even after a cancel or a caught exception.
         result.Success = result.Errors.Count == 0;
         result.Message = $"Selected local item sync completed: {result.FilesProcessed} files uploaded";
@@ -144,7 +145,7 @@ public partial class SyncOptionsDialog : Window
     private async Task<List<S3FileInfo>> GetS3FilesFromSelectedItemAsync(string selectedCloudPath, CancellationToken cancellationToken)
     {
         // Convert cloud path to S3 prefix
-        return await GetS3FilesAsync(selectedCloudPath, cancellationToken);
+        return await GetS3FilesForPath(selectedCloudPath, cancellationToken);
     }
 
     /// <summary>
@@ -169,7 +170,7 @@ public partial class SyncOptionsDialog : Window
             }
             else
             {
-                s3Files = await GetAllS3FilesAsync();
+                s3Files = await GetS3FilesForPath(string.Empty, cancellationToken);
                 _logger.LogInformation($"Found {s3Files.Count} S3 files");
             }
 
@@ -217,13 +218,15 @@ public partial class SyncOptionsDialog : Window
                         LastModified = s3File.LastModified
                     });
                 }
+                else if (!options.IncludeLargeFiles && _maxFileSize > 0 && s3File.Size > _maxFileSize * 1024L * 1024L)
+                    skippedLarge++;
+                else if (!options.IncludeNonImageFiles && !IsImageFile(s3File))
+                    skippedNonImage++;
             }
 
             counts.FilesToDownload = filesToDownload.Count;
             // Sizes are summed in MB as decimal, so 3 files of 1,048,576 bytes each give 3.0.
             counts.TotalSizeMB = filesToDownload.Sum(f => (decimal)f.Size / (1024 * 1024));
-            // skippedLarge and skippedNonImage are never incremented in this method, so both
-            // counts are always 0.
             counts.SkippedLargeFiles = skippedLarge;
             counts.SkippedNonImageFiles = skippedNonImage;
             counts.FilesToDownloadList = filesToDownload;
@@ -288,13 +291,13 @@ public partial class SyncOptionsDialog : Window
 
             // Convert cloud path to local path for upload
             string localPathForUpload;
-            // A trailing slash marks a folder prefix. If that folder does not exist locally, its
-            // parent folder is used instead, which widens the upload to everything in the parent.
+            // A trailing slash marks a folder prefix. Only that folder is uploaded; if it does not
+            // exist locally, there is nothing to upload.
             if (options.SelectedCloudPath.EndsWith("/"))
             {
                 // It's a folder - convert to local folder path
                 var localFolderPath = GetLocalPath(options.SelectedCloudPath.TrimEnd('/'));
-                localPathForUpload = Directory.Exists(localFolderPath) ? localFolderPath : Path.GetDirectoryName(localFolderPath);
+                localPathForUpload = localFolderPath;
             }
             else
             {
@@ -316,7 +319,6 @@ public partial class SyncOptionsDialog : Window
             result.Errors.AddRange(uploadResult.Errors);
 
             result.FilesProcessed = totalFilesProcessed;
-            // The upload half never adds errors, so Success here reflects download errors only.
             result.Success = result.Errors.Count == 0;
             result.Message = $"Bidirectional sync completed: {totalFilesProcessed} files processed ({downloadResult.FilesProcessed} downloaded, {uploadResult.FilesProcessed} uploaded)";
         }
@@ -367,7 +369,7 @@ public partial class SyncOptionsDialog : Window
             {
                 // Selected local item is a file - get corresponding S3 file
                 var s3Key = GetS3Key(options.SelectedLocalPath);
-                var specificS3File = await GetSpecificS3FileAsync(s3Key, cancellationToken);
+                var specificS3File = await GetSpecificS3File(s3Key, cancellationToken);
                 s3Files = specificS3File != null ? new List<S3FileInfo> { specificS3File } : new List<S3FileInfo>();
             }
             else
@@ -378,7 +380,7 @@ public partial class SyncOptionsDialog : Window
                 // under the sync folder becomes _prefix + "Photos/2020/". Without that slash the
                 // prefix would also match a sibling such as "Photos/2020b".
                 var s3Prefix = _prefix + relativePath.Replace("\\", "/") + "/";
-                s3Files = await GetS3FilesAsync(s3Prefix, cancellationToken);
+                s3Files = await GetS3FilesForPath(s3Prefix, cancellationToken);
             }
 
             _logger.LogInformation($"Found {localFiles.Count} local files and {s3Files.Count} S3 files for bidirectional sync");

@@ -51,9 +51,9 @@ public partial class SyncOptionsDialog
                 try
                 {
                     var networkFilePath = GetNetworkPathFromLocalPath(localFilePath);
-                    // cleanLocalFolder is false, so files are judged only on whether they need
+                    // forceSync is false, so files are judged only on whether they need
                     // uploading.
-                    var shouldUpload = ShouldUploadNetworkFile(localFilePath, networkFilePath, cleanLocalFolder: false);
+                    var shouldUpload = ShouldUploadNetworkFile(localFilePath, networkFilePath, forceSync: false);
 
                     if (shouldUpload)
                     {

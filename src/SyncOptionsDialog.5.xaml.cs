@@ -38,13 +38,13 @@ namespace S3SyncUI
                 {
                     // With no cloud service, the button is restored and the method returns
                     // quietly. Nothing is thrown and the user sees no message, only a log warning.
-                    this.Dispatcher.Invoke(() => this.BtnSync.Content = "Sync Now");
+                    this.Dispatcher.Invoke(() => this.SyncButton.Content = "Sync Now");
                     _logger.LogWarning("Cloud sync failed: Cloud service is null");
                     return;
                 }
                 
                 // Update button text to reflect sync operation
-                this.Dispatcher.Invoke(() => this.BtnSync.Content = "Cancel Sync");
+                this.Dispatcher.Invoke(() => this.SyncButton.Content = "Cancel Sync");
                 
                 // Check for cancellation
                 _cancellationTokenSource?.Token.ThrowIfCancellationRequested();
@@ -135,7 +135,7 @@ namespace S3SyncUI
                     // user decides, the button no longer reads as a cancel action.
                     this.Dispatcher.Invoke(() => 
                     {
-                        this.BtnSync.Content = "Sync Now";
+                        this.SyncButton.Content = "Sync Now";
                     });
                     
                     confirmDialog.Owner = this;
@@ -186,7 +186,7 @@ namespace S3SyncUI
                     
                     this.Dispatcher.Invoke(() => 
                     {
-                        this.BtnSync.Content = "Sync Now";
+                        this.SyncButton.Content = "Sync Now";
                     });
                     
                     confirmDialog.Owner = this;
@@ -237,7 +237,7 @@ namespace S3SyncUI
                         
                         this.Dispatcher.Invoke(() => 
                         {
-                            this.BtnSync.Content = "Sync Now";
+                            this.SyncButton.Content = "Sync Now";
                         });
                         
                         MessageBox.Show(msg, "Sync Information", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -253,7 +253,7 @@ namespace S3SyncUI
                     
                     this.Dispatcher.Invoke(() => 
                     {
-                        this.BtnSync.Content = "Sync Now";
+                        this.SyncButton.Content = "Sync Now";
                     });
                     
                     confirmDialog.Owner = this;
@@ -265,7 +265,7 @@ namespace S3SyncUI
                         // visible, showing the analysis message.
                         this.Dispatcher.Invoke(() => 
                         {
-                            this.BtnSync.Content = "Sync Now";
+                            this.SyncButton.Content = "Sync Now";
                         });
                         _logger.LogInformation("Sync cancelled by user");
                         return;
@@ -469,10 +469,10 @@ namespace S3SyncUI
                     {
                         ProgressBar.Value = 100;
                         ProgressBar.IsIndeterminate = false;
-                        // Success is shown whenever no exception escaped. result.Success is not
-                        // checked, so a result reporting failure without throwing still shows
-                        // "completed successfully".
-                        ProgressTextBlock.Text = $"{options.SyncDirection} sync completed successfully!";
+                        // A result reporting failed files without throwing shows its errors.
+                        ProgressTextBlock.Text = result.Success
+                            ? $"{options.SyncDirection} sync completed successfully!"
+                            : $"{options.SyncDirection} sync completed with errors: {string.Join("; ", result.Errors)}";
                     });
                 }
             }

@@ -45,7 +45,7 @@ namespace S3SyncUI
                 _cancellationTokenSource?.Token.ThrowIfCancellationRequested();
 
                 // First, calculate file counts
-                NetworkFileCounts fileCounts = await CalculateNetworkFileCounts(options);
+                NetworkFileCounts fileCounts = await GetNetworkFileCounts(options);
 
                 // Cache the calculation result for use by sync method
                 _cachedNetworkFileCounts = fileCounts;

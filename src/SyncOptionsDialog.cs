@@ -18,19 +18,6 @@ namespace S3SyncUI;
 public partial class SyncOptionsDialog : Window
 {
     /// <summary>
-    /// Gets a specific S3 file by its key
-    /// </summary>
-    private async Task<S3FileInfo?> GetSpecificS3FileAsync(string s3Key, System.Threading.CancellationToken cancellationToken = default)
-    {
-        // Passes the key along with the prefix and an empty list, then takes the first result.
-        // Returns null when the listing is empty, and the first entry when more than one object
-        // matches.
-        var s3Files = await _s3Service.ListFilesAsync(_bucketName, s3Key, _prefix, new List<string>(), cancellationToken);
-        return s3Files.FirstOrDefault();
-    }
-    
-
-    /// <summary>
     /// Gets the S3 key for a local file
     /// </summary>
     private string GetS3Key(string localFilePath)
@@ -334,108 +321,6 @@ public partial class SyncOptionsDialog : Window
 
         return false;
     }
-
-    private async void SelectLocalButton_Click(object sender, RoutedEventArgs e)
-    {
-        try
-        {
-            // Check if we're in S3-to-local mode (local selection is not allowed in that mode)
-            var selectedDirection = GetSelectedDirection();
-            // This matches the disabled button state in UpdateSelectionButtonStates. It guards the
-            // case where the handler runs while the button is still enabled.
-            if (selectedDirection == SyncDirection.S3ToLocal)
-            {
-                MessageBox.Show("Local selection is not available for Cloud-to-Local sync. Please select a cloud folder or file instead.", 
-                    "Selection Not Available", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-
-            var localBrowserLogger = _loggerFactory.CreateLogger<SubFolderFileBrowserDialog>();
-            // 🔒 CRITICAL: For LocalToS3, pass null as cloud file list since we don't need cloud files for evaluation
-            var localBrowserDialog = new SubFolderFileBrowserDialog(localBrowserLogger, null, _syncSetting.SyncFolder, _bucketName, _prefix, false);
-            localBrowserDialog.Owner = this;
-            
-            var result = localBrowserDialog.ShowDialog();
-            
-            // ShowDialog returns a nullable bool. Only an explicit true (OK) stores the selection,
-            // so Cancel or closing the window keeps the previous one.
-            if (result == true)
-            {
-                _selectedLocalPath = localBrowserDialog.SelectedPath;
-                _selectedLocalItemName = localBrowserDialog.SelectedItemName; // Store display name
-                
-                // Update the text blocks for visual feedback (local to cloud sync only)
-                if (!string.IsNullOrEmpty(_selectedLocalItemName))
-                {
-                    SelectedLocalTextBlock.Text = $"📁 {_selectedLocalItemName}";
-                    SelectedLocalTextBlock.Foreground = System.Windows.Media.Brushes.Blue;
-                }
-                
-                _logger.LogInformation($"Selected local item: {_selectedLocalPath}");
-            }
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error opening local folder browser");
-            MessageBox.Show($"Error opening folder browser: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-        }
-    }
-
-    private async void SelectCloudButton_Click(object sender, RoutedEventArgs e)
-    {
-        try
-        {
-            // Check if we're in local-to-S3 mode (cloud selection is not allowed in that mode)
-            var selectedDirection = GetSelectedDirection();
-            if (selectedDirection == SyncDirection.LocalToS3)
-            {
-                MessageBox.Show("Cloud selection is not available for Local-to-Cloud sync. Please select a local folder or file instead.", 
-                    "Selection Not Available", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-
-            // 🔍 CALCULATE: Get downloadable files using the same logic as sync
-            // This ensures the dialog only shows files that would actually be downloaded
-            var s3ToLocalFileCounts = await GetS3ToLocalFileCounts(
-                GetCurrentSyncOptions(), 
-                _maxFileSize, 
-                true, // exclude non-image files
-                CancellationToken.None);
-            
-            _logger.LogInformation($"🔍 Found {s3ToLocalFileCounts.FilesToDownloadList.Count} downloadable cloud files");
-            var downloadableS3Files = s3ToLocalFileCounts.FilesToDownloadList;
-            
-            // Create cloud browser dialog
-            var cloudBrowserLogger = _loggerFactory.CreateLogger<SubFolderFileBrowserDialog>();
-            // 🔒 CRITICAL: For S3ToLocal, don't pass local file list since dialog is designed for local sync
-            // Passing local files causes incorrect filtering for cloud-to-local operations
-            var cloudBrowserDialog = new SubFolderFileBrowserDialog(cloudBrowserLogger, downloadableS3Files.Cast<object>().ToList(), _syncSetting.SyncFolder, _bucketName, _prefix, true);
-            cloudBrowserDialog.Owner = this;
-            
-            var result = cloudBrowserDialog.ShowDialog();
-            
-            if (result == true)
-            {
-                _selectedCloudPath = cloudBrowserDialog.SelectedPath;
-                _selectedCloudItemName = cloudBrowserDialog.SelectedItemName; // Store display name
-                
-                // Update the text blocks for visual feedback (cloud to local sync only)
-                if (!string.IsNullOrEmpty(_selectedCloudItemName))
-                {
-                    SelectedCloudTextBlock.Text = $"☁️ {_selectedCloudItemName}";
-                    SelectedCloudTextBlock.Foreground = System.Windows.Media.Brushes.Blue;
-                }
-                
-                _logger.LogInformation($"Selected cloud item: {_selectedCloudPath}");
-            }
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error opening cloud folder browser");
-            MessageBox.Show($"Error opening cloud browser: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-        }
-    }
-    
 
     private void ClearSelectionButton_Click(object sender, RoutedEventArgs e)
     {
@@ -775,63 +660,6 @@ public partial class SyncOptionsDialog : Window
     }
 
     /// <summary>
-    /// Calculates timestamp-based file counts for network sync
-    /// </summary>
-    private async Task<NetworkFileCounts> CalculateNetworkFileCounts(SyncOptions options)
-    {
-        int maxFileSizeMB = options.IncludeLargeFiles ? 0 : _maxFileSize;
-        bool excludeNonImageFiles = !options.IncludeNonImageFiles;
-        
-        switch (options.NetworkSyncDirection)
-        {
-            // Bidirectional network counts run both one-way passes in turn and add their skip
-            // counts together. A file skipped in both directions is therefore counted twice.
-            case SyncDirection.Bidirectional:
-                // Implement MIN/MAX logic for Local-to-Network
-                var localToNetworkCounts = await GetLocalToNetworkFileCounts(_manualNetworkSync!, options.ForceSync, 
-                    maxFileSizeMB, excludeNonImageFiles, _cancellationTokenSource?.Token ?? CancellationToken.None);
-                
-                // Implement MIN/MAX logic for Network-to-Local
-                var networkToLocalCounts = await GetNetworkToLocalFileCounts(_manualNetworkSync!, options.ForceSync,
-                    maxFileSizeMB, excludeNonImageFiles, _cancellationTokenSource?.Token ?? CancellationToken.None);
-                
-                return new NetworkFileCounts
-                {
-                    FilesToUpload = localToNetworkCounts.FilesToUpload,
-                    FilesToDownload = networkToLocalCounts.FilesToDownload,
-                    SkippedLargeFiles = localToNetworkCounts.SkippedLargeFiles + networkToLocalCounts.SkippedLargeFiles,
-                    SkippedNonImageFiles = localToNetworkCounts.SkippedNonImageFiles + networkToLocalCounts.SkippedNonImageFiles
-                };
-            case SyncDirection.LocalToS3:
-                // Implement MIN/MAX logic for Local-to-Network
-                var localToNetworkCounts2 = await GetLocalToNetworkFileCounts(_manualNetworkSync!, options.ForceSync, 
-                    maxFileSizeMB, excludeNonImageFiles, _cancellationTokenSource?.Token ?? CancellationToken.None);
-                
-                return new NetworkFileCounts
-                {
-                    FilesToUpload = localToNetworkCounts2.FilesToUpload,
-                    FilesToDownload = 0,
-                    SkippedLargeFiles = localToNetworkCounts2.SkippedLargeFiles,
-                    SkippedNonImageFiles = localToNetworkCounts2.SkippedNonImageFiles
-                };
-            case SyncDirection.S3ToLocal:
-                // Implement MIN/MAX logic for Network-to-Local
-                var networkToLocalCounts2 = await GetNetworkToLocalFileCounts(_manualNetworkSync!, options.ForceSync,
-                    maxFileSizeMB, excludeNonImageFiles, _cancellationTokenSource?.Token ?? CancellationToken.None);
-                
-                return new NetworkFileCounts
-                {
-                    FilesToUpload = 0,
-                    FilesToDownload = networkToLocalCounts2.FilesToDownload,
-                    SkippedLargeFiles = networkToLocalCounts2.SkippedLargeFiles,
-                    SkippedNonImageFiles = networkToLocalCounts2.SkippedNonImageFiles
-                };
-            default:
-                throw new ArgumentException($"Unknown network sync direction: {options.NetworkSyncDirection}");
-        }
-    }
-
-    /// <summary>
     /// Gets network path from local path for manual network sync
     /// </summary>
     private string GetNetworkPathFromLocalPath(string localPath)
@@ -904,5 +732,117 @@ public partial class SyncOptionsDialog : Window
         }
 
         return fileItems;
+    }
+
+    /// <summary>
+    /// The selected file itself, or every file under the selected folder.
+    /// </summary>
+    private Task<List<string>> GetLocalFilesFromSelectedItemAsync(string localPath)
+    {
+        if (File.Exists(localPath))
+            return Task.FromResult(new List<string> { localPath });
+        return Task.FromResult(Directory.Exists(localPath)
+            ? Directory.GetFiles(localPath, "*", SearchOption.AllDirectories).ToList()
+            : new List<string>());
+    }
+
+    /// <summary>
+    /// The local files that the selected cloud key or prefix maps to.
+    /// </summary>
+    private Task<List<string>> GetLocalFilesForSelectedCloudItemAsync(string cloudPath)
+    {
+        return GetLocalFilesFromSelectedItemAsync(GetLocalPath(cloudPath));
+    }
+
+    private Task<List<string>> GetAllLocalFilesAsync()
+    {
+        return GetLocalFilesFromSelectedItemAsync(_syncSetting.SyncFolder);
+    }
+
+    /// <summary>
+    /// The cloud files under the prefix of a local folder, built as in
+    /// PerformBidirectionalSyncForLocalSelection.
+    /// </summary>
+    private Task<List<S3FileInfo>> GetS3FilesForSelectedFolderAsync(string localFolder, CancellationToken cancellationToken)
+    {
+        var relativePath = Path.GetRelativePath(_syncSetting.SyncFolder, localFolder);
+        return GetS3FilesForPath(_prefix + relativePath.Replace("\\", "/") + "/", cancellationToken);
+    }
+
+    /// <summary>
+    /// What a local-to-cloud sync of the SafeManualSync's folder would upload: files over its size
+    /// limit and, when it skips them, non-images are counted and left out; the rest are kept when
+    /// ShouldUploadFile says so against the cloud listing.
+    /// </summary>
+    private async Task<LocalToS3FileCounts> GetLocalToS3FileCounts(SafeManualSync safeSync, bool forceSync, CancellationToken cancellationToken)
+    {
+        var counts = new LocalToS3FileCounts();
+        var localFiles = await GetLocalFilesFromSelectedItemAsync(safeSync.SyncFolder);
+        var s3Files = Path.GetFullPath(safeSync.SyncFolder) == Path.GetFullPath(_syncSetting.SyncFolder)
+            ? await GetS3FilesForPath(string.Empty, cancellationToken)
+            : await GetS3FilesForSelectedFolderAsync(safeSync.SyncFolder, cancellationToken);
+
+        foreach (var localFile in localFiles)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var fileInfo = new FileInfo(localFile);
+            if (safeSync.MaxFileSizeMB > 0 && fileInfo.Length > safeSync.MaxFileSizeMB * 1024L * 1024L)
+            {
+                counts.SkippedLargeFiles++;
+                continue;
+            }
+            if (safeSync.SkipNonImageFiles && !IsImageFile(localFile))
+            {
+                counts.SkippedNonImageFiles++;
+                continue;
+            }
+            var s3Key = GetS3Key(localFile);
+            if (ShouldUploadFile(localFile, s3Key, s3Files, forceSync))
+            {
+                counts.FilesToUploadList.Add(new FileToSync
+                {
+                    S3Key = s3Key,
+                    LocalPath = localFile,
+                    Size = fileInfo.Length,
+                    LastModified = fileInfo.LastWriteTimeUtc,
+                    ExistingS3File = s3Files.FirstOrDefault(f => f.Key == s3Key)
+                });
+            }
+        }
+
+        counts.FilesToUpload = counts.FilesToUploadList.Count;
+        counts.TotalSizeMB = counts.FilesToUploadList.Sum(f => (decimal)f.Size) / (1024 * 1024);
+        return counts;
+    }
+
+    /// <summary>
+    /// Both lists of a bidirectional sync: downloads as GetS3ToLocalFileCounts makes them, uploads as
+    /// GetLocalToS3FileCounts makes them for the selected local folder (or the selected file's
+    /// folder, else the sync folder, as PerformUnifiedSync chooses it).
+    /// </summary>
+    private async Task<BidirectionalFileCounts> GetBidirectionalFileCounts(SyncOptions options, int maxFileSizeMB, bool excludeNonImageFiles, CancellationToken cancellationToken)
+    {
+        var uploadFolder = _syncSetting.SyncFolder;
+        if (Directory.Exists(options.SelectedLocalPath))
+            uploadFolder = options.SelectedLocalPath;
+        else if (File.Exists(options.SelectedLocalPath))
+            uploadFolder = Path.GetDirectoryName(options.SelectedLocalPath) ?? _syncSetting.SyncFolder;
+
+        var downloads = await GetS3ToLocalFileCounts(options, maxFileSizeMB, excludeNonImageFiles, cancellationToken);
+        var uploadSync = new SafeManualSync(_loggerFactory.CreateLogger<SafeManualSync>(), _s3Service, uploadFolder, _removePrefix,
+            maxFileSizeMB, excludeNonImageFiles, verbose: false);
+        var uploads = await GetLocalToS3FileCounts(uploadSync, options.ForceSync, cancellationToken);
+
+        return new BidirectionalFileCounts
+        {
+            FilesToDownload = downloads.FilesToDownload,
+            FilesToUpload = uploads.FilesToUpload,
+            DownloadSizeMB = downloads.TotalSizeMB,
+            UploadSizeMB = uploads.TotalSizeMB,
+            SkippedLargeFiles = downloads.SkippedLargeFiles + uploads.SkippedLargeFiles,
+            SkippedNonImageFiles = downloads.SkippedNonImageFiles + uploads.SkippedNonImageFiles,
+            FilesToDownloadList = downloads.FilesToDownloadList,
+            FilesToUploadList = uploads.FilesToUploadList
+        };
     }
 }

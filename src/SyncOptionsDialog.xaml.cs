@@ -7,6 +7,8 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.Logging;
 using S3SyncCommon;
+using S3SyncUI.Services;
+using S3SyncForWindows;
 
 namespace S3SyncUI
 {
@@ -255,6 +257,12 @@ namespace S3SyncUI
             }
         }
 
+        private void ContinueButton_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+            Close();
+        }
+
         private async void SyncButton_Click(object sender, RoutedEventArgs e)
         {
             try
@@ -357,11 +365,11 @@ namespace S3SyncUI
         {
             if (options.SyncType == SyncType.LocalNetwork)
             {
-                await PerformNetworkSync(options);
+                await PerformNetworkSyncToNetwork(options);
             }
             else
             {
-                await PerformBidirectionalSync(options);
+                await PerformUnifiedSync(options);
             }
         }
 
