@@ -10,7 +10,6 @@
 using System.IO.Pipes;
 using System.Net;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 var port = int.Parse(args[0]);
