@@ -770,17 +770,24 @@ public partial class SyncOptionsDialog : Window
     }
 
     /// <summary>
-    /// What a local-to-cloud sync of the SafeManualSync's folder would upload: files over its size
-    /// limit and, when it skips them, non-images are counted and left out; the rest are kept when
-    /// ShouldUploadFile says so against the cloud listing.
+    /// What a local-to-cloud sync of uploadPath (a file or folder) would upload, compared against the
+    /// cloud as SyncSelectedLocalItemAsync compares it: files over the SafeManualSync's size limit
+    /// and, when it skips them, non-images are counted and left out; the rest are kept when
+    /// ShouldUploadFile says so. Without uploadPath it is the SafeManualSync's folder, or the selected
+    /// file when that folder was taken from it, since the run then uploads that file alone.
     /// </summary>
-    private async Task<LocalToS3FileCounts> GetLocalToS3FileCounts(SafeManualSync safeSync, bool forceSync, CancellationToken cancellationToken)
+    private async Task<LocalToS3FileCounts> GetLocalToS3FileCounts(SafeManualSync safeSync, bool forceSync, CancellationToken cancellationToken, string? uploadPath = null)
     {
+        uploadPath ??= File.Exists(_selectedLocalPath) && Path.GetDirectoryName(_selectedLocalPath) == safeSync.SyncFolder
+            ? _selectedLocalPath
+            : safeSync.SyncFolder;
         var counts = new LocalToS3FileCounts();
-        var localFiles = await GetLocalFilesFromSelectedItemAsync(safeSync.SyncFolder);
-        var s3Files = Path.GetFullPath(safeSync.SyncFolder) == Path.GetFullPath(_syncSetting.SyncFolder)
-            ? await GetS3FilesForPath(string.Empty, cancellationToken)
-            : await GetS3FilesForSelectedFolderAsync(safeSync.SyncFolder, cancellationToken);
+        var localFiles = await GetLocalFilesFromSelectedItemAsync(uploadPath);
+        var s3Files = File.Exists(uploadPath)
+            ? await GetS3FilesForLocalFiles(localFiles, cancellationToken)
+            : Path.GetFullPath(uploadPath) == Path.GetFullPath(_syncSetting.SyncFolder)
+                ? await GetS3FilesForPath(string.Empty, cancellationToken)
+                : await GetS3FilesForSelectedFolderAsync(uploadPath, cancellationToken);
 
         foreach (var localFile in localFiles)
         {
@@ -816,22 +823,37 @@ public partial class SyncOptionsDialog : Window
     }
 
     /// <summary>
-    /// Both lists of a bidirectional sync: downloads as GetS3ToLocalFileCounts makes them, uploads as
-    /// GetLocalToS3FileCounts makes them for the selected local folder (or the selected file's
-    /// folder, else the sync folder, as PerformUnifiedSync chooses it).
+    /// Both lists of a bidirectional sync, each of what PerformUnifiedSync's run of the same selection
+    /// moves. A cloud selection (which wins) downloads as selected and uploads its local counterpart,
+    /// as PerformBidirectionalSyncForCloudSelection does; a local selection uploads itself and
+    /// downloads its key or prefix in the options copied as PerformBidirectionalSyncForLocalSelection
+    /// copies them. With no selection both sides cover the whole sync folder.
     /// </summary>
     private async Task<BidirectionalFileCounts> GetBidirectionalFileCounts(SyncOptions options, int maxFileSizeMB, bool excludeNonImageFiles, CancellationToken cancellationToken)
     {
-        var uploadFolder = _syncSetting.SyncFolder;
-        if (Directory.Exists(options.SelectedLocalPath))
-            uploadFolder = options.SelectedLocalPath;
-        else if (File.Exists(options.SelectedLocalPath))
-            uploadFolder = Path.GetDirectoryName(options.SelectedLocalPath) ?? _syncSetting.SyncFolder;
+        var uploadPath = _syncSetting.SyncFolder;
+        var downloadOptions = options;
+        if (!string.IsNullOrEmpty(options.SelectedCloudPath))
+        {
+            uploadPath = GetLocalPath(options.SelectedCloudPath.TrimEnd('/'));
+        }
+        else if (!string.IsNullOrEmpty(options.SelectedLocalPath))
+        {
+            uploadPath = options.SelectedLocalPath;
+            downloadOptions = new SyncOptions
+            {
+                SyncDirection = options.SyncDirection,
+                ForceSync = options.ForceSync,
+                SelectedCloudPath = File.Exists(options.SelectedLocalPath)
+                    ? GetS3Key(options.SelectedLocalPath)
+                    : _prefix + Path.GetRelativePath(_syncSetting.SyncFolder, options.SelectedLocalPath).Replace("\\", "/") + "/"
+            };
+        }
 
-        var downloads = await GetS3ToLocalFileCounts(options, maxFileSizeMB, excludeNonImageFiles, cancellationToken);
-        var uploadSync = new SafeManualSync(_loggerFactory.CreateLogger<SafeManualSync>(), _s3Service, uploadFolder, _removePrefix,
+        var downloads = await GetS3ToLocalFileCounts(downloadOptions, maxFileSizeMB, excludeNonImageFiles, cancellationToken);
+        var uploadSync = new SafeManualSync(_loggerFactory.CreateLogger<SafeManualSync>(), _s3Service, _syncSetting.SyncFolder, _removePrefix,
             maxFileSizeMB, excludeNonImageFiles, verbose: false);
-        var uploads = await GetLocalToS3FileCounts(uploadSync, options.ForceSync, cancellationToken);
+        var uploads = await GetLocalToS3FileCounts(uploadSync, options.ForceSync, cancellationToken, uploadPath);
 
         return new BidirectionalFileCounts
         {
