@@ -760,13 +760,20 @@ public partial class SyncOptionsDialog : Window
     }
 
     /// <summary>
-    /// The cloud files under the prefix of a local folder, built as in
-    /// PerformBidirectionalSyncForLocalSelection.
+    /// The cloud prefix of a local folder, built as in PerformBidirectionalSyncForLocalSelection.
+    /// </summary>
+    private string GetS3PrefixForLocalFolder(string localFolder)
+    {
+        var relativePath = Path.GetRelativePath(_syncSetting.SyncFolder, localFolder);
+        return _prefix + relativePath.Replace("\\", "/") + "/";
+    }
+
+    /// <summary>
+    /// The cloud files under the prefix of a local folder.
     /// </summary>
     private Task<List<S3FileInfo>> GetS3FilesForSelectedFolderAsync(string localFolder, CancellationToken cancellationToken)
     {
-        var relativePath = Path.GetRelativePath(_syncSetting.SyncFolder, localFolder);
-        return GetS3FilesForPath(_prefix + relativePath.Replace("\\", "/") + "/", cancellationToken);
+        return GetS3FilesForPath(GetS3PrefixForLocalFolder(localFolder), cancellationToken);
     }
 
     /// <summary>
@@ -846,7 +853,7 @@ public partial class SyncOptionsDialog : Window
                 ForceSync = options.ForceSync,
                 SelectedCloudPath = File.Exists(options.SelectedLocalPath)
                     ? GetS3Key(options.SelectedLocalPath)
-                    : _prefix + Path.GetRelativePath(_syncSetting.SyncFolder, options.SelectedLocalPath).Replace("\\", "/") + "/"
+                    : GetS3PrefixForLocalFolder(options.SelectedLocalPath)
             };
         }
 
