@@ -33,6 +33,7 @@ namespace S3SyncUI
         private readonly List<string> _pathHistory = new List<string>();
         private string _currentPath = "";
         private string? _selectedItem;
+        private int _cloudLoadCount;
 
         public string? SelectedPath { get; private set; }
         public string? SelectedItemName { get; private set; }
@@ -141,6 +142,7 @@ namespace S3SyncUI
 
         private async Task LoadCloudContent()
         {
+            var load = ++_cloudLoadCount;
             FoldersListBox.Items.Clear();
             FilesListBox.Items.Clear();
 
@@ -167,8 +169,8 @@ namespace S3SyncUI
                     
                     var searchPrefix = _currentPath;
                     // Without the trailing slash, prefix "photos" would also match "photos2/..."
-                    // and the Substring offsets below would be off by one.
-                    if (!searchPrefix.EndsWith("/"))
+                    // and the Substring offsets below would be off by one. The bucket root stays "".
+                    if (searchPrefix.Length > 0 && !searchPrefix.EndsWith("/"))
                     {
                         searchPrefix += "/";
                     }
@@ -220,6 +222,10 @@ namespace S3SyncUI
                         listRequest.ContinuationToken = listResponse.NextContinuationToken;
                     }
                     while (!string.IsNullOrEmpty(listRequest.ContinuationToken));
+
+                    // A later navigation started its own load while this one awaited; that load
+                    // fills the lists.
+                    if (load != _cloudLoadCount) return;
 
                     // Add folders to UI (sorted)
                     foreach (var folder in folders.OrderBy(f => f))
