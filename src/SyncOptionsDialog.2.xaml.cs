@@ -27,6 +27,7 @@ public partial class SyncOptionsDialog : Window
             IsAdditiveOnly = true // Always ensure additive-only behavior
         };
 
+        int uploadedCount = 0;
         try
         {
             // Get files to upload from the selected local item
@@ -83,7 +84,6 @@ public partial class SyncOptionsDialog : Window
             }
 
             // Execute uploads with progress tracking
-            int uploadedCount = 0;
             for (int i = 0; i < filesToUpload.Count; i++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -120,22 +120,22 @@ public partial class SyncOptionsDialog : Window
         catch (OperationCanceledException)
         {
             _logger.LogInformation("Upload cancelled by user");
-            // Any uploads that already finished before cancellation or failure are not counted
-            // here.
-            result.FilesProcessed = 0;
+            // Uploads that already finished before cancellation are still counted.
+            result.FilesProcessed = uploadedCount;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error during selected local item sync");
             result.FilesProcessed = 0;
+            result.Errors.Add(ex.Message);
         }
         finally
         {
             result.EndTime = DateTime.UtcNow;
         }
 
-        // Success depends only on result.Errors, which only failed uploads add to, so it is true
-        // even after a cancel or a caught exception.
+        // Success depends only on result.Errors, which failed uploads and a caught exception add
+        // to, so it is true even after a cancel.
         result.Success = result.Errors.Count == 0;
         result.Message = $"Selected local item sync completed: {result.FilesProcessed} files uploaded";
 
@@ -378,8 +378,9 @@ public partial class SyncOptionsDialog : Window
                 var relativePath = Path.GetRelativePath(_syncSetting.SyncFolder, options.SelectedLocalPath);
                 // Backslashes become '/' and a trailing '/' is added, so for example "Photos\2020"
                 // under the sync folder becomes _prefix + "Photos/2020/". Without that slash the
-                // prefix would also match a sibling such as "Photos/2020b".
-                var s3Prefix = _prefix + relativePath.Replace("\\", "/") + "/";
+                // prefix would also match a sibling such as "Photos/2020b". The sync folder
+                // itself gives "", which lists everything under the prefix.
+                var s3Prefix = relativePath == "." ? "" : _prefix + relativePath.Replace("\\", "/") + "/";
                 s3Files = await GetS3FilesForPath(s3Prefix, cancellationToken);
             }
 
@@ -411,7 +412,7 @@ public partial class SyncOptionsDialog : Window
                 var relativePath = Path.GetRelativePath(_syncSetting.SyncFolder, options.SelectedLocalPath);
                 // This must build the prefix exactly as above so the download half covers the same
                 // objects that were compared.
-                selectedCloudPath = _prefix + relativePath.Replace("\\", "/") + "/";
+                selectedCloudPath = relativePath == "." ? "" : _prefix + relativePath.Replace("\\", "/") + "/";
             }
 
             // Create sync options for cloud-to-local sync

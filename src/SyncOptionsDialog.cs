@@ -765,7 +765,7 @@ public partial class SyncOptionsDialog : Window
     private string GetS3PrefixForLocalFolder(string localFolder)
     {
         var relativePath = Path.GetRelativePath(_syncSetting.SyncFolder, localFolder);
-        return _prefix + relativePath.Replace("\\", "/") + "/";
+        return relativePath == "." ? "" : _prefix + relativePath.Replace("\\", "/") + "/";
     }
 
     /// <summary>

@@ -473,7 +473,7 @@ namespace S3SyncUI
 
             var result = new SafeSyncResult
             {
-                Direction = S3SyncCommon.SyncDirection.LocalToS3,
+                Direction = S3SyncCommon.SyncDirection.S3ToLocal,
                 StartTime = DateTime.UtcNow,
                 IsAdditiveOnly = true
             };
