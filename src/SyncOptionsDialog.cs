@@ -542,7 +542,7 @@ public partial class SyncOptionsDialog : Window
     }
     
     /// <summary>
-    /// This resets the paths and text but not the gray color set by ClearNetworkSelections.
+    /// This resets the paths, text and gray color as ClearNetworkSelections does.
     /// </summary>
     private void ClearNetworkSelectionButton_Click(object sender, RoutedEventArgs e)
     {
@@ -552,7 +552,9 @@ public partial class SyncOptionsDialog : Window
         _selectedNetworkItemName = null;
         
         SelectedLocalNetworkTextBlock.Text = "No local item selected";
+        SelectedLocalNetworkTextBlock.Foreground = System.Windows.Media.Brushes.Gray;
         SelectedNetworkTextBlock.Text = "No network item selected";
+        SelectedNetworkTextBlock.Foreground = System.Windows.Media.Brushes.Gray;
     }
 
     private void UpdateNetworkSelectionButtonStates()
