@@ -212,13 +212,13 @@ namespace S3SyncUI
                     }
                     
                     // Check if sync folder is a subfolder of network folder or vice versa
-                    if (syncFolderPath.StartsWith(setting.NetworkFolder, StringComparison.OrdinalIgnoreCase))
+                    if (syncFolderPath.StartsWith(setting.NetworkFolder.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
                     {
                         MessageBox.Show("Local sync folder cannot be inside the network folder.");
                         return;
                     }
                     
-                    if (setting.NetworkFolder.StartsWith(syncFolderPath, StringComparison.OrdinalIgnoreCase))
+                    if (setting.NetworkFolder.StartsWith(syncFolderPath.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
                     {
                         MessageBox.Show("Network folder cannot be inside the local sync folder.");
                         return;
@@ -556,10 +556,10 @@ namespace S3SyncUI
                 });
                 // This client is separate from the one given to S3Service and is used only through
                 // TransferUtility.
-                var s3Client = new AmazonS3Client(
+                using var s3Client = new AmazonS3Client(
                         new CognitoAWSCredentials(identityPoolId, awsRegion),
                         awsRegion);
-                var transferUtility = new TransferUtility(s3Client);
+                using var transferUtility = new TransferUtility(s3Client);
                 // The HttpClient is disposed when the handler exits, including on every early
                 // return below.
                 using var httpClient = new HttpClient();
