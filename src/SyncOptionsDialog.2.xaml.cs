@@ -375,13 +375,7 @@ public partial class SyncOptionsDialog : Window
             else
             {
                 // Selected local item is a folder - get all corresponding S3 files
-                var relativePath = Path.GetRelativePath(_syncSetting.SyncFolder, options.SelectedLocalPath);
-                // Backslashes become '/' and a trailing '/' is added, so for example "Photos\2020"
-                // under the sync folder becomes _prefix + "Photos/2020/". Without that slash the
-                // prefix would also match a sibling such as "Photos/2020b". The sync folder
-                // itself gives "", which lists everything under the prefix.
-                var s3Prefix = relativePath == "." ? "" : _prefix + relativePath.Replace("\\", "/") + "/";
-                s3Files = await GetS3FilesForPath(s3Prefix, cancellationToken);
+                s3Files = await GetS3FilesForSelectedFolderAsync(options.SelectedLocalPath, cancellationToken);
             }
 
             _logger.LogInformation($"Found {localFiles.Count} local files and {s3Files.Count} S3 files for bidirectional sync");
@@ -408,11 +402,8 @@ public partial class SyncOptionsDialog : Window
             }
             else
             {
-                // Folder - convert to S3 prefix
-                var relativePath = Path.GetRelativePath(_syncSetting.SyncFolder, options.SelectedLocalPath);
-                // This must build the prefix exactly as above so the download half covers the same
-                // objects that were compared.
-                selectedCloudPath = relativePath == "." ? "" : _prefix + relativePath.Replace("\\", "/") + "/";
+                // Folder - convert to S3 prefix, the same one compared above
+                selectedCloudPath = GetS3PrefixForLocalFolder(options.SelectedLocalPath);
             }
 
             // Create sync options for cloud-to-local sync

@@ -762,7 +762,10 @@ public partial class SyncOptionsDialog : Window
     }
 
     /// <summary>
-    /// The cloud prefix of a local folder, built as in PerformBidirectionalSyncForLocalSelection.
+    /// The cloud prefix of a local folder. Backslashes become '/' and a trailing '/' is added, so
+    /// "Photos\2020" under the sync folder becomes _prefix + "Photos/2020/"; without that slash the
+    /// prefix would also match a sibling such as "Photos/2020b". The sync folder itself gives "",
+    /// which lists everything under the prefix.
     /// </summary>
     private string GetS3PrefixForLocalFolder(string localFolder)
     {
