@@ -3,7 +3,7 @@ namespace S3SyncCommon
     public static class S3SyncConstants
     {
         /// <summary>The settings key under HKEY_LOCAL_MACHINE.</summary>
-        internal const string SettingsRegistryPath = @"SOFTWARE\zenbevo\S3Sync\Settings";
+        public const string SettingsRegistryPath = @"SOFTWARE\zenbevo\S3Sync\Settings";
 
         public const string ClientIdRegistryKeyName = "ClientId";
         public const string ClientKeyRegistryKeyName = "ClientKey";

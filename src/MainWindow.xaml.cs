@@ -234,15 +234,15 @@ namespace S3SyncUI
                         System.IO.Directory.CreateDirectory(syncFolderPath);
                     }
                     // Save to registry under the settings registry path
-                    SaveToRegistry(@"SOFTWARE\zenbevo\S3Sync\Settings", "SyncFolder", syncFolderPath);
-                    SaveToRegistry(@"SOFTWARE\zenbevo\S3Sync\Settings", S3SyncConstants.ClientIdRegistryKeyName, setting.ClientId);
-                    SaveToRegistry(@"SOFTWARE\zenbevo\S3Sync\Settings", S3SyncConstants.ClientKeyRegistryKeyName, setting.ClientKey);
-                    SaveToRegistry(@"SOFTWARE\zenbevo\S3Sync\Settings", "NetworkMappingEnabled", setting.NetworkMappingEnabled.ToString());
+                    SaveToRegistry(S3SyncConstants.SettingsRegistryPath, "SyncFolder", syncFolderPath);
+                    SaveToRegistry(S3SyncConstants.SettingsRegistryPath, S3SyncConstants.ClientIdRegistryKeyName, setting.ClientId);
+                    SaveToRegistry(S3SyncConstants.SettingsRegistryPath, S3SyncConstants.ClientKeyRegistryKeyName, setting.ClientKey);
+                    SaveToRegistry(S3SyncConstants.SettingsRegistryPath, "NetworkMappingEnabled", setting.NetworkMappingEnabled.ToString());
                     // When mapping is turned off, only the flag is rewritten. An earlier
                     // NetworkFolder value stays in the registry next to "False".
                     if (setting.NetworkMappingEnabled && !string.IsNullOrEmpty(setting.NetworkFolder))
                     {
-                        SaveToRegistry(@"SOFTWARE\zenbevo\S3Sync\Settings", "NetworkFolder", setting.NetworkFolder);
+                        SaveToRegistry(S3SyncConstants.SettingsRegistryPath, "NetworkFolder", setting.NetworkFolder);
                     }
 
                     MessageBox.Show("Settings saved to registry.");
@@ -315,19 +315,18 @@ namespace S3SyncUI
             string identityPoolId = _response.IdentityPoolId;
             // If no region is configured, us-east-1 is used.
             string region = _configuration["AWS:Region"] ?? "us-east-1"; // default region if not set
-            var awsRegion = RegionEndpoint.GetBySystemName(region);
             try
             {
                 S3SizeTextBlock.Foreground = System.Windows.Media.Brushes.Red;
                 S3SizeTextBlock.Text = "Calculating cloud storage size...";
-                long _sizeInBytes = await GetS3BucketSizeAsync(bucketName, identityPoolId, region);
+                long sizeInBytes = await GetS3BucketSizeAsync(bucketName, identityPoolId, region);
                 // 1024 * 1024 * 1024 is 1,073,741,824, which fits in an int. So 5,368,709,120
                 // bytes shows as 5.00 GB.
-                double _sizeInGB = (double)_sizeInBytes / (1024 * 1024 * 1024); // Convert bytes to GB
+                double sizeInGB = (double)sizeInBytes / (1024 * 1024 * 1024); // Convert bytes to GB
                 S3SizeTextBlock.Foreground = System.Windows.Media.Brushes.Black;
                 // With a 50 GB quota, 5 GB shows as 10.00%. The division is done in double, so a
                 // zero quota prints an infinite or NaN percentage instead of throwing.
-                S3SizeTextBlock.Text = $"{_sizeInGB:F2} GB, {_sizeInGB*100/_response.StorageSize:F2}% of Quota {_response.StorageSize:F2} GB";
+                S3SizeTextBlock.Text = $"{sizeInGB:F2} GB, {sizeInGB*100/_response.StorageSize:F2}% of Quota {_response.StorageSize:F2} GB";
             }
             catch (Exception ex)
             {
