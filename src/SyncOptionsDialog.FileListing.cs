@@ -272,7 +272,7 @@ public partial class SyncOptionsDialog
     }
 
     /// <summary>
-    /// Gets S3 files for selected local files (网盘文件与本地同步模式)
+    /// Gets S3 files for selected local files
     /// </summary>
     /// <param name="localFiles">List of local file paths</param>
     /// <param name="cancellationToken">Cancellation token to cancel the operation</param>
@@ -365,7 +365,7 @@ public partial class SyncOptionsDialog
     }
 
     /// <summary>
-    /// Gets a specific S3 file by its key (够用即可的简单方案)
+    /// Gets a specific S3 file by its key
     /// </summary>
     /// <param name="s3Key">The S3 key to retrieve</param>
     /// <param name="cancellationToken">Cancellation token to cancel the operation</param>

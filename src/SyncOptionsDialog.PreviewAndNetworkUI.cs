@@ -6,9 +6,6 @@ using Microsoft.Extensions.Logging;
 using S3SyncCommon;
 using Amazon.S3;
 using Amazon.S3.Model;
-using WpfFolderBrowserDialog = Microsoft.Win32.OpenFolderDialog;
-using WpfFileDialog = Microsoft.Win32.SaveFileDialog;
-using WpfFileDialogResult = System.Windows.Forms.DialogResult;
 
 namespace S3SyncUI;
 

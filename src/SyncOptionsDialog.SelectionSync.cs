@@ -270,7 +270,7 @@ public partial class SyncOptionsDialog : Window
             // disk again.
             _logger.LogInformation("Starting TRUE bidirectional sync for selected cloud item: " + options.SelectedCloudPath);
 
-            // Phase 1: Get files from S3 and local
+            // Get files from S3 and local
             var s3Files = await GetS3FilesFromSelectedItemAsync(options.SelectedCloudPath, cancellationToken);
             var localFiles = await GetLocalFilesForSelectedCloudItemAsync(options.SelectedCloudPath);
 
@@ -278,7 +278,7 @@ public partial class SyncOptionsDialog : Window
 
             int totalFilesProcessed = 0;
 
-            // Phase 2: Download files from cloud that don't exist locally
+            // Download files from cloud that don't exist locally
             _logger.LogInformation("Phase 1: Downloading files from cloud to local...");
             // Downloading first means files just written locally are then seen by the upload pass.
             // Whether they are uploaded back is up to ShouldUploadFile.
@@ -286,7 +286,7 @@ public partial class SyncOptionsDialog : Window
             totalFilesProcessed += downloadResult.FilesProcessed;
             result.Errors.AddRange(downloadResult.Errors);
 
-            // Phase 3: Upload files from local that don't exist in cloud
+            // Upload files from local that don't exist in cloud
             _logger.LogInformation("Phase 2: Uploading files from local to cloud...");
 
             // Convert cloud path to local path for upload
@@ -296,8 +296,7 @@ public partial class SyncOptionsDialog : Window
             if (options.SelectedCloudPath.EndsWith("/"))
             {
                 // It's a folder - convert to local folder path
-                var localFolderPath = GetLocalPath(options.SelectedCloudPath.TrimEnd('/'));
-                localPathForUpload = localFolderPath;
+                localPathForUpload = GetLocalPath(options.SelectedCloudPath.TrimEnd('/'));
             }
             else
             {
@@ -359,7 +358,7 @@ public partial class SyncOptionsDialog : Window
         {
             _logger.LogInformation("Starting TRUE bidirectional sync for selected local item: " + options.SelectedLocalPath);
 
-            // Phase 1: Get files from S3 and local
+            // Get files from S3 and local
             var localFiles = await GetLocalFilesFromSelectedItemAsync(options.SelectedLocalPath);
             List<S3FileInfo> s3Files;
 
@@ -382,7 +381,7 @@ public partial class SyncOptionsDialog : Window
 
             int totalFilesProcessed = 0;
 
-            // Phase 2: Upload files from local that don't exist in cloud
+            // Upload files from local that don't exist in cloud
             _logger.LogInformation("Phase 1: Uploading files from local to cloud...");
             // The caller's options are passed on unchanged, so SelectedCloudPath should not steer
             // the upload half.
@@ -390,7 +389,7 @@ public partial class SyncOptionsDialog : Window
             totalFilesProcessed += uploadResult.FilesProcessed;
             result.Errors.AddRange(uploadResult.Errors);
 
-            // Phase 3: Download files from cloud that don't exist locally
+            // Download files from cloud that don't exist locally
             _logger.LogInformation("Phase 2: Downloading files from cloud to local...");
 
             // Convert local path to cloud path for download

@@ -18,7 +18,7 @@ namespace S3SyncUI
     /// </summary>
     public partial class SyncOptionsDialog : Window
     {
-        #region New Unified Sync Methods
+        #region Unified Sync Methods
         
         /// <summary>
         /// Performs unified synchronization based on the configured direction
@@ -102,20 +102,8 @@ namespace S3SyncUI
                     
                     _cancellationTokenSource?.Token.ThrowIfCancellationRequested();
                     
-                    // Create sync instance used for the calculation
-                    int localToS3MaxFileSize = options.IncludeLargeFiles ? 0 : _maxFileSize;
-                    bool localToS3SkipNonImageFiles = !options.IncludeNonImageFiles;
-                    
-                    var localToS3Sync = new SafeManualSync(
-                        _loggerFactory.CreateLogger<SafeManualSync>(),
-                        _s3Service,
-                        syncFolder,
-                        _removePrefix,
-                        localToS3MaxFileSize,
-                        localToS3SkipNonImageFiles);
-                    
                     // Calculate local-to-cloud sync requirements
-                    var fileCounts = await GetLocalToS3FileCounts(localToS3Sync, options.ForceSync, _cancellationTokenSource?.Token ?? CancellationToken.None);
+                    var fileCounts = await GetLocalToS3FileCounts(sync, options.ForceSync, _cancellationTokenSource?.Token ?? CancellationToken.None);
                     // Cache the result for use in actual sync operation
                     _cachedLocalToS3FileCounts = fileCounts;
                     
@@ -342,7 +330,7 @@ namespace S3SyncUI
                     // analysis branch above sets. The analysis and transfer steps must stay paired
                     // by direction, or this throws InvalidOperationException.
                     case SyncDirection.LocalToS3:
-                        // Use the cached calculation result instead of calling SyncDryRunAsync again
+                        // Use the cached calculation result instead of calculating again
                         var calculationResult = _cachedLocalToS3FileCounts ?? throw new InvalidOperationException("No cached calculation result available");
                         _logger.LogInformation($"🔍 USING CACHED RESULT: FilesToUpload = {calculationResult.FilesToUpload}");
                         
@@ -408,7 +396,7 @@ namespace S3SyncUI
                     // _cachedS3ToLocalFileCounts. Without that step this case throws instead of
                     // downloading.
                     case SyncDirection.S3ToLocal:
-                        // Use the cached calculation result instead of calling SyncDryRunAsync again
+                        // Use the cached calculation result instead of calculating again
                         var s3CalculationResult = _cachedS3ToLocalFileCounts ?? throw new InvalidOperationException("No cached calculation result available");
                         _logger.LogInformation($"🔍 USING CACHED RESULT: FilesToDownload = {s3CalculationResult.FilesToDownload}");
                         

@@ -628,12 +628,12 @@ public partial class SyncOptionsDialog : Window
                     _cancellationTokenSource?.Token ?? CancellationToken.None);
                     
             case SyncDirection.LocalToS3:
-                // For local to cloud, create a mock ManualSync-like object to use the logic
-                var mockManualSync = new SafeManualSync(
+                // For local to cloud, a SafeManualSync carries the size and image filters
+                var countingSync = new SafeManualSync(
                     _loggerFactory.CreateLogger<S3SyncCommon.SafeManualSync>(),
                     _s3Service, _syncSetting.SyncFolder, _removePrefix, maxFileSizeMB, excludeNonImageFiles, verbose: false);
                 
-                var localToS3Counts = await GetLocalToS3FileCounts(mockManualSync, options.ForceSync,
+                var localToS3Counts = await GetLocalToS3FileCounts(countingSync, options.ForceSync,
                     _cancellationTokenSource?.Token ?? CancellationToken.None);
                 
                 return new BidirectionalFileCounts

@@ -337,7 +337,7 @@ namespace S3SyncUI
                 ForceSync = !isNetworkTab && ForceSyncCheckBox.IsChecked == true,
                 IncludeLargeFiles = IncludeLargeFilesCheckBox.IsChecked == true,
                 IncludeNonImageFiles = IncludeNonImageFilesCheckBox.IsChecked == true,
-                SelectedLocalPath = isNetworkTab ? _selectedLocalPath : _selectedLocalPath,
+                SelectedLocalPath = _selectedLocalPath,
                 SelectedCloudPath = _selectedCloudPath,
                 SelectedNetworkPath = _selectedNetworkPath
             };
