@@ -19,17 +19,17 @@ namespace S3SyncUI
     public partial class SubFolderFileBrowserDialog : Window
     {
         private readonly ILogger<SubFolderFileBrowserDialog> _logger;
-        /// <summary>
-        /// Navigation and selection state. _currentPath is a cloud key prefix in cloud mode and a
-        /// local directory path otherwise; _pathHistory is a stack whose last entry always equals
-        /// _currentPath.
-        /// </summary>
         private readonly IS3Service _s3Service;
         private readonly string _basePath;
         private readonly string _bucketName;
         private readonly string _prefix;
         private readonly bool _isCloudMode;
         
+        /// <summary>
+        /// Navigation and selection state. _currentPath is a cloud key prefix in cloud mode and a
+        /// local directory path otherwise; _pathHistory is a stack whose last entry always equals
+        /// _currentPath.
+        /// </summary>
         private readonly List<string> _pathHistory = new List<string>();
         private string _currentPath = "";
         private string? _selectedItem;
